@@ -69,6 +69,7 @@ namespace NetworkClientComunication
 
                 StateObject state = new StateObject();
                 state.Socket = _client.Client;
+                state.EndPoint = (IPEndPoint)_client.Client.RemoteEndPoint;
 
                 if (OnConnect != null)
                     OnConnect(this);
