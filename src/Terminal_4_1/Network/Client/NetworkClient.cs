@@ -219,7 +219,7 @@ namespace NetworkClientComunication
         /// <returns></returns>
         private bool ContainsMessage(byte[] buffer, Int32 size)
         {
-            if (size > 4)
+            if (size >= 4)
             {
                 Int32 MsgSize = GetMsgSize(buffer);
 
