@@ -176,7 +176,7 @@ namespace NetworkClientComunication
                         byte[] msg = new byte[msgSize];
                         Array.Copy(State.Buffer, 4, msg, 0, msgSize);
                         byte[] nextMsg = new byte[StateObject.BufferSize];
-                        Array.Copy(State.Buffer, msgSize + 4, nextMsg, 0, Convert.ToInt32(State.TransferSize) - ((Int32)msgSize + 4));
+                        Array.Copy(State.Buffer, msgSize + 4, nextMsg, 0, Convert.ToInt32(State.TransferSize) - (msgSize + 4));
                         State.Buffer = nextMsg;
                         State.TransferSize = Convert.ToUInt32(Convert.ToInt32(State.TransferSize) - (msgSize + 4));
 
@@ -278,7 +278,7 @@ namespace NetworkClientComunication
             try
             {
                 Socket handler = (Socket)ar.AsyncState;
-                int bytesSent = handler.EndSend(ar);
+                handler.EndSend(ar);
             }
             catch (Exception ex)
             {
